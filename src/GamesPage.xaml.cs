@@ -49,5 +49,7 @@ public partial class GamesPage : ContentPage
     }
 
     // --- Кнопка Назад ---
+    public void HandleBack() => OnBackClicked(this, EventArgs.Empty);
+
     private async void OnBackClicked(object sender, EventArgs e) => await Navigation.PopAsync();
 }

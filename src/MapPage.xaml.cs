@@ -3,7 +3,9 @@ using Microsoft.Maui.Graphics;
 using System.Text.Json;
 using System.Net.Http;
 using System.Text;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
+#endif
 
 namespace MauiApp2;
 
@@ -49,6 +51,7 @@ public partial class MapPage : ContentPage
             
             // The native WebView2 and its CoreWebView2 are reached inside the Navigated handler
             // rather than right after Source is set.
+#if WINDOWS
             MapWebView.Navigated += (s, e) =>
             {
                 var platformWebView = MapWebView.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
@@ -62,6 +65,7 @@ public partial class MapPage : ContentPage
                     };
                 }
             };
+#endif
         }
         catch (Exception ex)
         {
@@ -360,6 +364,8 @@ public partial class MapPage : ContentPage
     /// <summary>
     /// Goes back to the previous page on the navigation stack.
     /// </summary>
+    public void HandleBack() => OnBackTapped(this, null);
+
     private async void OnBackTapped(object sender, TappedEventArgs e)
     {
         await Navigation.PopAsync();

@@ -300,5 +300,7 @@ public partial class TerminalPage : ContentPage
     /// <summary>
     /// Removes this page from the navigation stack and returns to the previous page.
     /// </summary>
+    public void HandleBack() => OnBackClicked(this, EventArgs.Empty);
+
     private async void OnBackClicked(object sender, EventArgs e) => await Navigation.PopAsync();
 }
