@@ -15,7 +15,7 @@ namespace MauiApp2;
 
 public partial class AIAssistantPage : ContentPage
 {
-    private const string ApiUrl = "https://app-backend.example/api_ai.php";
+    private static readonly string ApiUrl = BackendUrl.For("https://app-backend.example/api_ai.php");
     private const string ApiKey = "YOUR_API_KEY";
 
     public AIAssistantPage()

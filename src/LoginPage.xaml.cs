@@ -26,7 +26,7 @@ namespace MauiApp2
         /// Both the credential post and the verify_2fa post go to this endpoint; the second is told
         /// apart by its action field.
         /// </summary>
-        private const string ApiUrl = "https://portal.example/api_app_login.php";
+        private static readonly string ApiUrl = BackendUrl.For("https://portal.example/api_app_login.php");
         /// <summary>
         /// Sent as api_key in every request body on this page.
         /// </summary>
@@ -383,7 +383,7 @@ namespace MauiApp2
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 // Recovery uses its own endpoint, with a body holding only the email and the key.
-                var response = await client.PostAsync("https://portal.example/api_app_forgot.php", content);
+                var response = await client.PostAsync(BackendUrl.For("https://portal.example/api_app_forgot.php"), content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(responseString);
 
@@ -528,7 +528,7 @@ namespace MauiApp2
                 var json = JsonSerializer.Serialize(data);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync("https://portal.example/api_app_register.php", content);
+                var response = await client.PostAsync(BackendUrl.For("https://portal.example/api_app_register.php"), content);
                 var responseString = await response.Content.ReadAsStringAsync();
 
                 using var doc = JsonDocument.Parse(responseString);

@@ -55,9 +55,9 @@ namespace MauiApp2
         /// The profile endpoint receives a JSON body with api_key and token, and avatar paths from
         /// its reply are appended to BaseUrl.
         /// </summary>
-        private const string ApiUrl = "https://app.example/api_app_profile.php";
+        private static readonly string ApiUrl = BackendUrl.For("https://app.example/api_app_profile.php");
         private const string ApiKey = "YOUR_API_KEY";
-        private const string BaseUrl = "https://app.example/";
+        private static readonly string BaseUrl = BackendUrl.For("https://app.example/");
 
         /// <summary>
         /// Публичный метод для перезапуска анимации частиц.

@@ -15,8 +15,8 @@ public partial class MapPage : ContentPage
     /// LoadNews adds country and time as query parameters to this URL; TranslateApiUrl instead
     /// receives a JSON POST with every title in one request.
     /// </summary>
-    private const string NewsApiUrl = "https://news-feed.example/api_news.php";
-    private const string TranslateApiUrl = "https://news-feed.example/translate_news.php";
+    private static readonly string NewsApiUrl = BackendUrl.For("https://news-feed.example/api_news.php");
+    private static readonly string TranslateApiUrl = BackendUrl.For("https://news-feed.example/translate_news.php");
     /// <summary>
     /// Stays empty until a country is picked; OnTimeFilterClicked checks for empty to avoid loading
     /// news with no country.

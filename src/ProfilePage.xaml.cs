@@ -19,14 +19,14 @@ namespace MauiApp2;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class ProfilePage : ContentPage
 {
-    private const string ApiUrl = "https://app-backend.example/api_app_profile.php";
-    private const string UploadUrl = "https://app-backend.example/upload_avatar.php";
+    private static readonly string ApiUrl = BackendUrl.For("https://app-backend.example/api_app_profile.php");
+    private static readonly string UploadUrl = BackendUrl.For("https://app-backend.example/upload_avatar.php");
     private const string ApiKey = "YOUR_API_KEY";
     /// <summary>
     /// Prefix joined to the relative avatar path by plain concatenation, so an avatar value of
     /// avatars/7.png becomes this prefix directly followed by avatars/7.png.
     /// </summary>
-    private const string BaseUrl = "https://app-backend.example/";
+    private static readonly string BaseUrl = BackendUrl.For("https://app-backend.example/");
 
     /// <summary>
     /// Maps achievement ids sent by the backend to display titles; an id missing from this map is
@@ -305,7 +305,7 @@ public partial class ProfilePage : ContentPage
                 JsonSerializer.Serialize(new { api_key = ApiKey, token = token, action = "get_link_url_telegram" }),
                 System.Text.Encoding.UTF8, "application/json");
 
-            var response = await client.PostAsync("https://app-backend.example/api_app_settings.php", content);
+            var response = await client.PostAsync(BackendUrl.For("https://app-backend.example/api_app_settings.php"), content);
             var result = await response.Content.ReadAsStringAsync();
 
             using var doc = JsonDocument.Parse(result);
@@ -339,7 +339,7 @@ public partial class ProfilePage : ContentPage
                 JsonSerializer.Serialize(new { api_key = ApiKey, token = token, action = "get_link_url_max" }),
                 System.Text.Encoding.UTF8, "application/json");
 
-            var response = await client.PostAsync("https://app-backend.example/api_app_settings.php", content);
+            var response = await client.PostAsync(BackendUrl.For("https://app-backend.example/api_app_settings.php"), content);
             var result = await response.Content.ReadAsStringAsync();
 
             using var doc = JsonDocument.Parse(result);

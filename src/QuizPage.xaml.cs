@@ -12,8 +12,8 @@ namespace MauiApp2
 {
     public partial class QuizPage : ContentPage
     {
-        private const string ApiUrl = "https://quiz-service.example/api_quiz.php";
-        private const string ScoreApiUrl = "https://quiz-service.example/api_app_add_score.php";
+        private static readonly string ApiUrl = BackendUrl.For("https://quiz-service.example/api_quiz.php");
+        private static readonly string ScoreApiUrl = BackendUrl.For("https://quiz-service.example/api_app_add_score.php");
 
         private string _topic;
         private int _score = 0;

@@ -5,7 +5,7 @@ namespace MauiApp2;
 
 public partial class SettingsPage : ContentPage
 {
-    private const string ApiUrl = "https://app-backend.example/api_app_settings.php";
+    private static readonly string ApiUrl = BackendUrl.For("https://app-backend.example/api_app_settings.php");
     private const string ApiKey = "YOUR_API_KEY";
 
     public SettingsPage()

@@ -25,7 +25,7 @@ public partial class TerminalPage : ContentPage
     /// Both checks call this endpoint with a "type" query parameter ("url" or "hash") and a "value"
     /// parameter.
     /// </summary>
-    private const string ApiUrl = "https://scanner-api.example/api_check.php";
+    private static readonly string ApiUrl = BackendUrl.For("https://scanner-api.example/api_check.php");
     /// <summary>
     /// Stays null until the picker returns a file; cancelling the picker later keeps the previous
     /// file.
