@@ -335,6 +335,7 @@ public partial class SettingsPage : ContentPage
                 var url = doc.RootElement.GetProperty("url").GetString();
                 if (!string.IsNullOrEmpty(url))
                     await Launcher.OpenAsync(url);
+                TgConfirmSection.IsVisible = true;
             }
         }
         catch { }
@@ -492,6 +493,7 @@ public partial class SettingsPage : ContentPage
                 var url = doc.RootElement.GetProperty("url").GetString();
                 if (!string.IsNullOrEmpty(url))
                     await Launcher.OpenAsync(url);
+                MaxConfirmSection.IsVisible = true;
             }
         }
         catch { }

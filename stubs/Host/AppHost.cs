@@ -46,6 +46,7 @@ public sealed class AppHost : IDisposable
 
     private void Boot()
     {
+        EssentialsPatches.Apply();
         SetDefault(typeof(SecureStorage), "SetDefault", new MemorySecureStorage());
         SetDefault(typeof(FilePicker), "SetDefault", _picker);
         SetDefault(typeof(Launcher), "SetDefault", new PrintingLauncher(_print));
