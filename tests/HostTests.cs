@@ -11,10 +11,10 @@ using Xunit;
 public class HostTests
 {
     /// <summary>Starts the app, optionally signed in with a stored auth_token, and waits for MainPage.</summary>
-    internal static AppHost Start(bool signedIn, List<string>? printed = null)
+    internal static AppHost Start(bool signedIn, List<string>? printed = null, string token = "token")
     {
         var host = AppHost.Start(m => printed?.Add(m));
-        if (signedIn) host.Ui.Invoke(() => SecureStorage.SetAsync("auth_token", "token").Wait());
+        if (signedIn) host.Ui.Invoke(() => SecureStorage.SetAsync("auth_token", token).Wait());
         Assert.True(host.WaitFor(() => host.CurrentPage is MainPage));
         host.Run("wait 1");
         return host;
