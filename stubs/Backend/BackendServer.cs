@@ -52,9 +52,9 @@ public sealed partial class BackendServer : IAsyncDisposable
         Post("/api_app_register.php", Register);
         Post("/api_app_login.php", b => Str(b, "action") == "verify_2fa" ? Verify(b) : Login(b));
         Post("/api_app_forgot.php", Forgot);
-        Post("/api_app_profile.php", b => WithAccount(b, Profile));
-        Post("/api_app_settings.php", b => WithAccount(b, a => Settings(a, b)));
-        Post("/api_app_add_score.php", b => WithAccount(b, a => AddScore(a, b)));
+        Post("/api_app_profile.php", b => WithAccount(Str(b, "token"), Profile));
+        Post("/api_app_settings.php", b => WithAccount(Str(b, "token"), a => Settings(a, b)));
+        Post("/api_app_add_score.php", b => WithAccount(Str(b, "token"), a => AddScore(a, b)));
         _app.MapPost("/upload_avatar.php", UploadAvatar);
         _app.MapGet("/uploads/{name}", (string name) =>
             _uploads.TryGetValue(name, out var file) ? Results.File(file.Bytes, file.Type) : Results.NotFound());
@@ -77,8 +77,8 @@ public sealed partial class BackendServer : IAsyncDisposable
 
     private static object Ok() => new { status = "success" };
 
-    private object WithAccount(JsonElement body, Func<Account, object> handler) =>
-        _tokens.TryGetValue(Str(body, "token"), out var account) ? handler(account) : Fail("Сессия недействительна, войдите заново");
+    private object WithAccount(string token, Func<Account, object> handler) =>
+        _tokens.TryGetValue(token, out var account) ? handler(account) : Fail("Сессия недействительна, войдите заново");
 
     private object Register(JsonElement body)
     {
@@ -156,17 +156,16 @@ public sealed partial class BackendServer : IAsyncDisposable
     {
         var form = await request.ReadFormAsync();
         var file = form.Files["avatar"];
-        lock (_lock)
+        lock (_lock) return Results.Json(WithAccount(form["token"].ToString(), account =>
         {
-            if (!_tokens.TryGetValue(form["token"].ToString(), out var account)) return Results.Json(Fail("Сессия недействительна, войдите заново"));
-            if (file == null || file.Length == 0) return Results.Json(Fail("Файл не получен"));
+            if (file == null || file.Length == 0) return Fail("Файл не получен");
             using var bytes = new MemoryStream();
             file.CopyTo(bytes);
             var name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName).ToLowerInvariant();
             _uploads[name] = (file.ContentType ?? "application/octet-stream", bytes.ToArray());
             account.Avatar = "uploads/" + name;
-            return Results.Json(Ok());
-        }
+            return Ok();
+        }));
     }
 
     private object Settings(Account account, JsonElement body)
