@@ -60,10 +60,10 @@ public class HostTests
     {
         using var host = Start(signedIn: true);
         host.Run("tap CardTerminal");
-        Assert.IsType<TerminalPage>(host.CurrentPage);
+        Assert.True(host.WaitFor(() => host.CurrentPage is TerminalPage));
         Assert.StartsWith("[MainPage]", host.Run("back"));
         host.Run("tap CardGames");
-        Assert.IsType<GamesPage>(host.CurrentPage);
+        Assert.True(host.WaitFor(() => host.CurrentPage is GamesPage));
         Assert.StartsWith("[MainPage]", host.Run("back"));
         Assert.False(host.Activity.IsFinishing);
         // MainPage is not listed: the default back has nothing to pop and finishes the activity.

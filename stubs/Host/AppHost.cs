@@ -105,6 +105,13 @@ public sealed class AppHost : IDisposable
         string Rest() => string.Join(' ', parts.Skip(1));
         try
         {
+            // As a user would, waits a few seconds for what the command acts on to appear (a panel
+            // shown after an animation, a page still being pushed).
+            if (parts[0] is "tap" or "type" or "pick" or "toggle" or "navigate")
+            {
+                var target = parts[0] == "tap" ? Rest() : Arg(1);
+                WaitFor(() => { try { FindTarget(target); return true; } catch (ArgumentException) { return false; } }, 5);
+            }
             switch (parts[0])
             {
                 case "show": break;
