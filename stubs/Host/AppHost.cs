@@ -3,10 +3,13 @@
  * MauiProgram.CreateMauiApp on one UI thread, creates App's window as a platform does and joins it
  * to the application, gives the window and every page a stand-in handler, sets the Essentials
  * stand-ins, creates MainActivity once, and carries out the commands a user would give (tap, type,
- * pick, toggle, navigate, file, answer, back, wait), printing the screen after each.
+ * pick, toggle, navigate, file, answer, back, wait), printing the screen once the command's work is
+ * done.
  */
+using System.Diagnostics.Metrics;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using MauiApp2;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
@@ -22,6 +25,8 @@ public sealed class AppHost : IDisposable
 
     private readonly Action<string> _print;
     private readonly CommandFilePicker _picker = new();
+    private readonly MeterListener _replies = new();
+    private long _requests;
     private Action<string>? _answer;
     private Window _window = null!;
 
@@ -32,6 +37,14 @@ public sealed class AppHost : IDisposable
     {
         _print = print;
         Ui = new UiThread(print);
+        // HttpClient counts its outstanding requests; the app's replies are awaited through it.
+        _replies.InstrumentPublished = (instrument, listener) =>
+        {
+            if (instrument.Meter.Name == "System.Net.Http" && instrument.Name == "http.client.active_requests")
+                listener.EnableMeasurementEvents(instrument);
+        };
+        _replies.SetMeasurementEventCallback<long>((_, change, _, _) => { lock (_replies) _requests = Math.Max(0, _requests + change); });
+        _replies.Start();
     }
 
     /// <summary>Starts the app; print receives alerts, toasts, opened URLs and errors as they happen.</summary>
@@ -128,7 +141,11 @@ public sealed class AppHost : IDisposable
                     var answer = Interlocked.Exchange(ref _answer, null) ?? throw new InvalidOperationException("answer: no alert is open");
                     Ui.Invoke(() => answer(Rest()));
                     break;
-                case "back": Ui.Invoke(() => Activity.OnBackPressed()); break;
+                case "back":
+                    var finishing = Activity.IsFinishing;
+                    Ui.Invoke(() => Activity.OnBackPressed());
+                    if (!finishing && Activity.IsFinishing) _print("finish: " + Activity.GetType().Name);
+                    break;
                 case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(Arg(1), System.Globalization.CultureInfo.InvariantCulture))); break;
                 default: throw new ArgumentException("unknown command: " + parts[0]);
             }
@@ -137,8 +154,26 @@ public sealed class AppHost : IDisposable
         {
             return "error: " + ex.Message;
         }
-        Ui.Settle();
+        Settle();
         return Ui.Invoke(Show);
+    }
+
+    /// <summary>
+    /// Waits until the command's work is done: no reply outstanding, no delayed work pending and the
+    /// screen unchanged for quietMs. Animations the app keeps looping change nothing printed, so
+    /// they don't hold the screen back.
+    /// </summary>
+    private void Settle(int quietMs = 500, int maxMs = 10000)
+    {
+        var end = Environment.TickCount64 + maxMs;
+        var (screen, since) = ("", Environment.TickCount64);
+        while (Environment.TickCount64 < end)
+        {
+            var now = Ui.Invoke(Show);
+            if (now != screen || Ui.DelayedWorkPending || Interlocked.Read(ref _requests) > 0) (screen, since) = (now, Environment.TickCount64);
+            else if (Environment.TickCount64 - since >= quietMs) return;
+            Thread.Sleep(50);
+        }
     }
 
     private void Navigate(WebView view, string url)
@@ -199,14 +234,17 @@ public sealed class AppHost : IDisposable
                ?? throw new ArgumentException($"no visible {typeof(T).Name} named {name}");
     }
 
+    /// <summary>The element named so, or else reading so; "TEXT #n" takes the n-th visible one.</summary>
     private Element FindTarget(string target)
     {
         var page = _window.Page is NavigationPage nav ? nav.CurrentPage : _window.Page;
         var names = Names(page);
         var visible = Visible(page).ToList();
+        var nth = Regex.Match(target, @"^(.+) #(\d+)$");
+        var (text, index) = nth.Success ? (nth.Groups[1].Value, int.Parse(nth.Groups[2].Value) - 1) : (target, 0);
         return visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == target)
-               ?? visible.FirstOrDefault(e => TextOf(e)?.Trim() == target)
-               ?? visible.FirstOrDefault(e => TextOf(e)?.Contains(target) == true)
+               ?? visible.Where(e => TextOf(e)?.Trim() == text).ElementAtOrDefault(index)
+               ?? visible.Where(e => TextOf(e)?.Contains(text) == true).ElementAtOrDefault(index)
                ?? throw new ArgumentException($"nothing visible named or reading {target}");
     }
 
@@ -244,5 +282,9 @@ public sealed class AppHost : IDisposable
         return text.ToString().TrimEnd();
     }
 
-    public void Dispose() => Ui.Dispose();
+    public void Dispose()
+    {
+        _replies.Dispose();
+        Ui.Dispose();
+    }
 }

@@ -1,8 +1,8 @@
 /*
- * STAND-IN for the MAUI platform: the headless host's entry point. Starts the app, then reads one
- * command a line from standard input and prints the screen after each (see AppHost). Unless
- * CYBERSHIELD_BACKEND names a running backend, the backend replacement is started in-process on a
- * free loopback port and the app is pointed at it.
+ * STAND-IN for the MAUI platform: the headless host's entry point. Starts the app and prints its
+ * first screen at once (the splash), then reads one command a line from standard input and prints
+ * the screen after each (see AppHost). Unless CYBERSHIELD_BACKEND names a running backend, the
+ * backend replacement is started in-process on a free loopback port and the app is pointed at it.
  */
 using CyberShield.Backend;
 using CyberShield.Host;
@@ -17,7 +17,7 @@ if (backend != null)
     Console.WriteLine("backend: " + backend.Url);
 }
 using var host = AppHost.Start(message => Console.WriteLine(message));
-Console.WriteLine(host.Run("show"));
+Console.WriteLine(host.Ui.Invoke(host.Show));
 string? line;
 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 {

@@ -1,8 +1,8 @@
 /*
  * STAND-IN for the MAUI platform's main thread: one thread with a work queue that is the app's
  * SynchronizationContext, IDispatcher and IDispatcherProvider, with real delayed work, dispatcher
- * timers and an animation ticker. Timer ticks and animation frames count as background, so
- * Settle can wait for the app's own work (posts, continuations, due delayed work) to go quiet.
+ * timers and an animation ticker. It counts the delayed work still pending, so the host can wait
+ * for what is due.
  */
 using System.Collections.Concurrent;
 using Microsoft.Maui.Animations;
@@ -12,11 +12,10 @@ namespace CyberShield.Host;
 
 public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider, IDisposable
 {
-    private readonly BlockingCollection<(Action Work, bool Background)> _queue = new();
+    private readonly BlockingCollection<Action> _queue = new();
     private readonly Thread _thread;
     private readonly Action<string> _print;
     private int _pendingDelayed;
-    private long _lastForeground = Environment.TickCount64;
 
     public UiThread(Action<string> print)
     {
@@ -28,18 +27,16 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
     private void Loop()
     {
         SetSynchronizationContext(this);
-        foreach (var (work, background) in _queue.GetConsumingEnumerable())
+        foreach (var work in _queue.GetConsumingEnumerable())
         {
             try { work(); }
             catch (Exception ex) { _print("error: " + ex); }
-            if (!background) _lastForeground = Environment.TickCount64;
         }
     }
 
-    public void Post(Action work, bool background = false)
+    public void Post(Action work)
     {
-        if (!background) _lastForeground = Environment.TickCount64;
-        if (!_queue.IsAddingCompleted) _queue.TryAdd((work, background));
+        if (!_queue.IsAddingCompleted) _queue.TryAdd(work);
     }
 
     public T Invoke<T>(Func<T> work)
@@ -52,14 +49,8 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 
     public void Invoke(Action work) => Invoke(() => { work(); return 0; });
 
-    /// <summary>Waits until no foreground work has run for quietMs and no delayed work is due soon.</summary>
-    public void Settle(int quietMs = 500, int maxMs = 10000)
-    {
-        var end = Environment.TickCount64 + maxMs;
-        while (Environment.TickCount64 < end
-               && (_pendingDelayed > 0 || Environment.TickCount64 - _lastForeground < quietMs || _queue.Count > 0))
-            Thread.Sleep(25);
-    }
+    /// <summary>True while work given to DispatchDelayed has not yet run.</summary>
+    public bool DelayedWorkPending => _pendingDelayed > 0;
 
     public override void Post(SendOrPostCallback d, object? state) => Post(() => d(state));
     public override void Send(SendOrPostCallback d, object? state) => Invoke(() => d(state));
@@ -111,7 +102,7 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
                     if (!IsRunning) return;
                     if (!IsRepeating) Stop();
                     Tick?.Invoke(this, EventArgs.Empty);
-                }, background: true);
+                });
             }, null, period, IsRepeating ? period : Timeout.InfiniteTimeSpan);
         }
 
