@@ -154,26 +154,24 @@ public sealed class AppHost : IDisposable
         {
             return "error: " + ex.Message;
         }
-        Settle();
-        return Ui.Invoke(Show);
+        return Settle();
     }
 
     /// <summary>
-    /// Waits until the command's work is done: no reply outstanding, no delayed work pending and the
-    /// screen unchanged for quietMs. Animations the app keeps looping change nothing printed, so
-    /// they don't hold the screen back.
+    /// Waits until the command's work is done (no reply outstanding, no delayed work pending and the
+    /// screen unchanged for quietMs) and returns that screen. Animations the app keeps looping
+    /// change nothing printed, so they don't hold the screen back.
     /// </summary>
-    private void Settle(int quietMs = 500, int maxMs = 10000)
+    private string Settle(int quietMs = 500, double maxSeconds = 10)
     {
-        var end = Environment.TickCount64 + maxMs;
         var (screen, since) = ("", Environment.TickCount64);
-        while (Environment.TickCount64 < end)
+        WaitFor(() =>
         {
-            var now = Ui.Invoke(Show);
+            var now = Show();
             if (now != screen || Ui.DelayedWorkPending || Interlocked.Read(ref _requests) > 0) (screen, since) = (now, Environment.TickCount64);
-            else if (Environment.TickCount64 - since >= quietMs) return;
-            Thread.Sleep(50);
-        }
+            return Environment.TickCount64 - since >= quietMs;
+        }, maxSeconds);
+        return screen;
     }
 
     private void Navigate(WebView view, string url)
