@@ -546,7 +546,8 @@ namespace MauiApp2
                     PasswordEntry.Text = password;
 
                     // OnLoginClicked is async void, so this call returns at its first await, and
-                    // the finally below runs while the login request continues.
+                    // the finally below runs while the login request continues; the spinner stays
+                    // until the login's own finally.
                     OnLoginClicked(sender, e);
                 }
                 else
@@ -562,8 +563,12 @@ namespace MauiApp2
             finally
             {
                 RegisterBtn.IsEnabled = true;
-                LoadingSpinner.IsVisible = false;
-                LoadingSpinner.IsRunning = false;
+                // LoginBtn is disabled while a login request is running.
+                if (LoginBtn.IsEnabled)
+                {
+                    LoadingSpinner.IsVisible = false;
+                    LoadingSpinner.IsRunning = false;
+                }
             }
         }
 

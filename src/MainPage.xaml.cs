@@ -37,6 +37,10 @@ namespace MauiApp2
         /// assigned. ParticleDrawable reads it through a delegate to pick colors.
         /// </summary>
         private bool isCollecting = false;
+        /// <summary>
+        /// True while a StartPulse loop runs, so a later appearance starts no second loop.
+        /// </summary>
+        private bool isPulsing = false;
         private DateTime startTime;
         private List<Particle> particles = new();
         private Random rand = new();
@@ -278,12 +282,15 @@ namespace MauiApp2
         {
             // Tests the page's IsVisible property, not whether the page is on screen. One cycle
             // lasts about 2.1 s.
+            if (isPulsing) return;
+            isPulsing = true;
             while (IsVisible)
             {
                 await element.FadeTo(0.4, 1000, Easing.SinInOut);
                 await element.FadeTo(1, 1000, Easing.SinInOut);
                 await Task.Delay(100);
             }
+            isPulsing = false;
         }
 
         protected override void OnDisappearing()

@@ -3,6 +3,7 @@ using Microsoft.Maui.Graphics;
 using System.Text.Json;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 #if WINDOWS
 using Microsoft.Web.WebView2.Core;
 #endif
@@ -27,6 +28,15 @@ public partial class MapPage : ContentPage
     /// Btn1Day, which the markup highlights.
     /// </summary>
     private string _currentTimeFilter = "1d";
+    /// <summary>
+    /// Counts LoadNews calls; a call that a newer one has overtaken drops its reply, so cards of
+    /// another country or period never join the list.
+    /// </summary>
+    private int _newsRequest = 0;
+#if WINDOWS
+    /// <summary>Set once the web messages are subscribed, so a later navigation adds no second handler.</summary>
+    private bool _webMessagesHooked = false;
+#endif
 
     public MapPage()
     {
@@ -55,8 +65,9 @@ public partial class MapPage : ContentPage
             MapWebView.Navigated += (s, e) =>
             {
                 var platformWebView = MapWebView.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
-                if (platformWebView != null)
+                if (platformWebView != null && !_webMessagesHooked)
                 {
+                    _webMessagesHooked = true;
                     platformWebView.CoreWebView2.WebMessageReceived += (sender, args) =>
                     {
                         // Moves to the main thread because LoadNews changes controls.
@@ -135,10 +146,11 @@ public partial class MapPage : ContentPage
 
     /// <summary>
     /// Clears the list and starts the spinner before the request. The finally block stops the
-    /// spinner on every exit, including the early returns.
+    /// spinner on every exit of the latest call, including the early returns.
     /// </summary>
     private async Task LoadNews(string countryCode, string timeFilter)
     {
+        int request = ++_newsRequest;
         NewsTitle.Text = "Новости: " + countryCode.ToUpper();
         NewsList.Children.Clear();
         LoadingSpinner.IsVisible = true;
@@ -152,6 +164,7 @@ public partial class MapPage : ContentPage
             
             string url = NewsApiUrl + "?country=" + countryCode + "&time=" + timeFilter;
             var jsonString = await httpClient.GetStringAsync(url);
+            if (request != _newsRequest) return;
             
             // JsonDocument.Parse would throw on an empty body, so that case gets its own message
             // first.
@@ -189,6 +202,7 @@ public partial class MapPage : ContentPage
                     }
 
                     var translated = await TranslateTitles(titles);
+                    if (request != _newsRequest) return;
 
                     for (int i = 0; i < titles.Count; i++)
                     {
@@ -213,16 +227,19 @@ public partial class MapPage : ContentPage
         }
         catch (TaskCanceledException)
         {
-            AddErrorLabel("Сервер не ответил за 20 секунд. Проверьте интернет.");
+            if (request == _newsRequest) AddErrorLabel("Сервер не ответил за 20 секунд. Проверьте интернет.");
         }
         catch (Exception ex)
         {
-            AddErrorLabel("Ошибка загрузки: " + (string.IsNullOrWhiteSpace(ex.Message) ? "неизвестная ошибка" : ex.Message));
+            if (request == _newsRequest) AddErrorLabel("Ошибка загрузки: " + (string.IsNullOrWhiteSpace(ex.Message) ? "неизвестная ошибка" : ex.Message));
         }
         finally
         {
-            LoadingSpinner.IsVisible = false;
-            LoadingSpinner.IsRunning = false;
+            if (request == _newsRequest)
+            {
+                LoadingSpinner.IsVisible = false;
+                LoadingSpinner.IsRunning = false;
+            }
         }
     }
 
@@ -338,7 +355,7 @@ public partial class MapPage : ContentPage
         if (t.Contains("фишинг") || t.Contains("удочка")) return "🎣";
         if (t.Contains("вирус") || t.Contains("malware") || t.Contains("троян")) return "🦠";
         if (t.Contains("утечка") || t.Contains("база данных")) return "💾";
-        if (t.Contains("фронт") || t.Contains("война") || t.Contains("армия") || t.Contains("ес") || t.Contains("политик")) return "⚔\uFE0F";
+        if (t.Contains("фронт") || t.Contains("война") || t.Contains("армия") || Regex.IsMatch(t, @"\bес\b") || t.Contains("политик")) return "⚔\uFE0F";
         if (t.Contains("деньги") || t.Contains("рубл") || t.Contains("млн") || t.Contains("крипт") || t.Contains("банк")) return "💰";
         if (t.Contains("мошенник") || t.Contains("обман")) return "🎣";
         if (t.Contains("взлом") || t.Contains("хакер") || t.Contains("атака")) return "🚨";

@@ -290,8 +290,7 @@ public partial class ProfilePage : ContentPage
     }
 
     /// <summary>
-    /// Errors are swallowed, so a failed request gives no feedback and the button simply does
-    /// nothing.
+    /// A failed request is shown as a toast, like the other handlers' errors.
     /// </summary>
     private async void OnLinkTgClicked(object? sender, EventArgs e)
     {
@@ -320,12 +319,15 @@ public partial class ProfilePage : ContentPage
                 }
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ShowToast(ex.Message, true);
+        }
     }
 
     /// <summary>
     /// Same request as the Telegram handler except for the action value, and failures are likewise
-    /// silent.
+    /// shown as a toast.
     /// </summary>
     private async void OnLinkMaxClicked(object? sender, EventArgs e)
     {
@@ -352,7 +354,10 @@ public partial class ProfilePage : ContentPage
                 }
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ShowToast(ex.Message, true);
+        }
     }
 
     private async void OnSettingsClicked(object sender, EventArgs e)

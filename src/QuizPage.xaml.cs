@@ -21,6 +21,8 @@ namespace MauiApp2
         private int _totalQuestions = 5;
         private bool _isAnswered = false;
         private int _correctIndex = -1;
+        // Страница закрыта: квиз дальше не идёт
+        private bool _isClosed = false;
 
         // Таймер
         private int _timeLeft = 15;
@@ -35,6 +37,7 @@ namespace MauiApp2
 
         private async void LoadNextQuestion()
         {
+            if (_isClosed) return;
             if (_currentQuestion >= _totalQuestions)
             {
                 await ShowResults();
@@ -42,6 +45,7 @@ namespace MauiApp2
             }
 
             _isAnswered = false;
+            _correctIndex = -1;
             ProgressLabel.Text = $"Вопрос {_currentQuestion + 1}/{_totalQuestions}";
             QuestionLabel.Text = "Генерация вопроса...";
 
@@ -61,12 +65,15 @@ namespace MauiApp2
                 client.Timeout = TimeSpan.FromSeconds(30);
 
                 var response = await client.GetStringAsync($"{ApiUrl}?topic={Uri.EscapeDataString(_topic)}");
+                if (_isClosed) return;
 
                 if (string.IsNullOrWhiteSpace(response))
                 {
                     QuestionLabel.Text = "Сервер вернул пустой ответ. Попробуй ещё раз.";
                     Opt1Btn.Text = Opt2Btn.Text = Opt3Btn.Text = "—";
-                    Opt1Btn.IsEnabled = Opt2Btn.IsEnabled = Opt3Btn.IsEnabled = true;
+                    // Пропуск только первой кнопкой: OnOptionClicked этот вопрос не считает
+                    _isAnswered = true;
+                    Opt1Btn.IsEnabled = true;
                     Opt1Btn.Clicked += SkipQuestion;
                     return;
                 }
@@ -229,8 +236,8 @@ namespace MauiApp2
                 // Если кликнули НЕПРАВИЛЬНО, подсвечиваем нажатую в красный
                 if (btn != null) btn.BackgroundColor = Color.FromArgb("#ef4444"); // Красный
 
-                // И ВСЕГДА подсвечиваем правильный ответ зеленым, чтобы было видно, где правда
-                (_correctIndex == 0 ? Opt1Btn : _correctIndex == 1 ? Opt2Btn : Opt3Btn).BackgroundColor = Color.FromArgb("#10b981");
+                // И ВСЕГДА подсвечиваем правильный ответ зеленым, чтобы было видно, где правда (если вопрос загружен)
+                if (_correctIndex >= 0) (_correctIndex == 0 ? Opt1Btn : _correctIndex == 1 ? Opt2Btn : Opt3Btn).BackgroundColor = Color.FromArgb("#10b981");
             }
 
             await Task.Delay(2000);
@@ -271,13 +278,21 @@ namespace MauiApp2
             }
 
             await Task.Delay(3000);
-            await Navigation.PopAsync();
+            if (!_isClosed) await Navigation.PopAsync();
         }
 
         private async void OnBackClicked(object sender, EventArgs e)
         {
             _timer?.Stop();
             await Navigation.PopAsync();
+        }
+
+        // Кнопка «Выйти» или системная «Назад»: страница ушла со стека, квиз останавливается
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            _isClosed = true;
+            _timer?.Stop();
         }
     }
 }

@@ -7,6 +7,13 @@ public partial class SettingsPage : ContentPage
 {
     private static readonly string ApiUrl = BackendUrl.For("https://app-backend.example/api_app_settings.php");
     private const string ApiKey = "YOUR_API_KEY";
+    /// <summary>
+    /// True while Load2FAStatusAsync sets the switches to the stored state; the toggle handlers
+    /// then set nothing up and send nothing.
+    /// </summary>
+    private bool _loadingStatus;
+    /// <summary>Counts ShowToast calls, so only the latest one hides the toast.</summary>
+    private int _toastCount;
 
     public SettingsPage()
     {
@@ -30,6 +37,7 @@ public partial class SettingsPage : ContentPage
 
     private async void ShowToast(string message, bool isError = false)
     {
+        var toast = ++_toastCount;
         ToastNotification.AbortAnimation("FadeTo");
         ToastNotification.AbortAnimation("TranslateTo");
 
@@ -47,7 +55,7 @@ public partial class SettingsPage : ContentPage
 
         await Task.Delay(3000);
 
-        if (ToastNotification.IsVisible)
+        if (toast == _toastCount && ToastNotification.IsVisible)
         {
             await Task.WhenAll(
                 ToastNotification.FadeTo(0, 300),
@@ -75,6 +83,7 @@ public partial class SettingsPage : ContentPage
             {
                 if (doc.RootElement.TryGetProperty("2fa", out var f))
                 {
+                    _loadingStatus = true;
                     GoogleSwitch.IsToggled = f.GetProperty("google").GetBoolean();
                     TelegramSwitch.IsToggled = f.GetProperty("telegram").GetBoolean();
                     EmailSwitch.IsToggled = f.GetProperty("email").GetBoolean();
@@ -82,7 +91,8 @@ public partial class SettingsPage : ContentPage
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { ShowToast(ex.Message, true); }
+        _loadingStatus = false;
     }
 
     private async void OnProfileTabClicked(object sender, EventArgs e)
@@ -200,6 +210,7 @@ public partial class SettingsPage : ContentPage
 
     private async void OnGoogleToggled(object sender, ToggledEventArgs e)
     {
+        if (_loadingStatus) return;
         if (e.Value)
         {
             var token = await SecureStorage.GetAsync("auth_token");
@@ -234,15 +245,29 @@ public partial class SettingsPage : ContentPage
         else
         {
             QrSection.IsVisible = false;
-            var token = await SecureStorage.GetAsync("auth_token");
-            if (!string.IsNullOrEmpty(token))
-            {
-                using var client = new HttpClient();
-                var req = new { api_key = ApiKey, token, action = "disable_google" };
-                var content = new StringContent(JsonSerializer.Serialize(req), Encoding.UTF8, "application/json");
-                await client.PostAsync(ApiUrl, content);
-            }
+            await Disable2FAAsync("disable_google");
         }
+    }
+
+    /// <summary>Turns a two-factor method off on the server; a failure is shown as a toast.</summary>
+    private async Task Disable2FAAsync(string action)
+    {
+        var token = await SecureStorage.GetAsync("auth_token");
+        if (string.IsNullOrEmpty(token)) return;
+
+        try
+        {
+            using var client = new HttpClient();
+            var req = new { api_key = ApiKey, token, action };
+            var content = new StringContent(JsonSerializer.Serialize(req), Encoding.UTF8, "application/json");
+            var resp = await client.PostAsync(ApiUrl, content);
+            var body = await resp.Content.ReadAsStringAsync();
+            using var doc = JsonDocument.Parse(body);
+
+            if (doc.RootElement.GetProperty("status").GetString() != "success")
+                ShowToast(doc.RootElement.GetProperty("message").GetString() ?? "Ошибка", true);
+        }
+        catch (Exception ex) { ShowToast(ex.Message, true); }
     }
 
     private async void OnConfirmGoogleClicked(object sender, EventArgs e)
@@ -283,6 +308,7 @@ public partial class SettingsPage : ContentPage
 
     private async void OnTelegramToggled(object sender, ToggledEventArgs e)
     {
+        if (_loadingStatus) return;
         if (e.Value)
         {
             var token = await SecureStorage.GetAsync("auth_token");
@@ -313,6 +339,7 @@ public partial class SettingsPage : ContentPage
         {
             TgSection.IsVisible = false;
             TgConfirmSection.IsVisible = false;
+            await Disable2FAAsync("disable_telegram");
         }
     }
 
@@ -338,7 +365,7 @@ public partial class SettingsPage : ContentPage
                 TgConfirmSection.IsVisible = true;
             }
         }
-        catch { }
+        catch (Exception ex) { ShowToast(ex.Message, true); }
     }
 
     private async void OnConfirmTgClicked(object sender, EventArgs e)
@@ -375,6 +402,7 @@ public partial class SettingsPage : ContentPage
 
     private async void OnEmailToggled(object sender, ToggledEventArgs e)
     {
+        if (_loadingStatus) return;
         if (e.Value)
         {
             var token = await SecureStorage.GetAsync("auth_token");
@@ -404,6 +432,7 @@ public partial class SettingsPage : ContentPage
         else
         {
             EmailConfirmSection.IsVisible = false;
+            await Disable2FAAsync("disable_email");
         }
     }
 
@@ -441,6 +470,7 @@ public partial class SettingsPage : ContentPage
 
     private async void OnMaxToggled(object sender, ToggledEventArgs e)
     {
+        if (_loadingStatus) return;
         if (e.Value)
         {
             var token = await SecureStorage.GetAsync("auth_token");
@@ -471,6 +501,7 @@ public partial class SettingsPage : ContentPage
         {
             MaxSection.IsVisible = false;
             MaxConfirmSection.IsVisible = false;
+            await Disable2FAAsync("disable_max");
         }
     }
 
@@ -496,7 +527,7 @@ public partial class SettingsPage : ContentPage
                 MaxConfirmSection.IsVisible = true;
             }
         }
-        catch { }
+        catch (Exception ex) { ShowToast(ex.Message, true); }
     }
 
     private async void OnConfirmMaxClicked(object sender, EventArgs e)

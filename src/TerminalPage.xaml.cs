@@ -219,7 +219,7 @@ public partial class TerminalPage : ContentPage
         // Entropy in bits is log2(pool) × length. For example, "abc123" gives a pool of 36 and
         // 5.17 × 6 ≈ 31 bits.
         decimal entropy = (decimal)(Math.Log(pool, 2) * pass.Length);
-        // Anything above about 88 bits already falls in the last bracket, so the 256-bit cap does
+        // Anything above about 91 bits already falls in the last bracket, so the 256-bit cap does
         // not change the label.
         if (entropy > 256) entropy = 256;
         
@@ -236,15 +236,15 @@ public partial class TerminalPage : ContentPage
         // The thresholds are log10 of 60, 3600 and 86400 seconds, and about log10 of one year in
         // seconds, then steps of 3 for thousands and millions of years. Each bracket subtracts its
         // lower bound to print the count in that unit. For example, 12 characters using all four
-        // classes give 78.65 bits, so log10Seconds ≈ 12.68 and the label reads 1.5 млн лет.
+        // classes give 78.65 bits, so log10Seconds ≈ 12.68 and the label reads 150.8 тыс. лет.
         if (log10Seconds < 0) { timeStr = "мгновенно"; forceColor = Color.FromArgb("#ef4444"); width = 50; }
         else if (log10Seconds < 1.778) { timeStr = $"{Math.Pow(10, log10Seconds):F1} сек."; forceColor = Color.FromArgb("#ef4444"); width = 100; }
         else if (log10Seconds < 3.556) { timeStr = $"{Math.Pow(10, log10Seconds - 1.778):F1} мин."; forceColor = Color.FromArgb("#f59e0b"); width = 150; }
         else if (log10Seconds < 4.939) { timeStr = $"{Math.Pow(10, log10Seconds - 3.556):F1} ч."; forceColor = Color.FromArgb("#f59e0b"); width = 200; }
-        else if (log10Seconds < 6.499) { timeStr = $"{Math.Pow(10, log10Seconds - 4.939):F1} дн."; forceColor = Color.FromArgb("#3b82f6"); width = 250; }
-        else if (log10Seconds < 9.499) { timeStr = $"{Math.Pow(10, log10Seconds - 6.499):F1} лет"; forceColor = Color.FromArgb("#10b981"); width = 300; }
-        else if (log10Seconds < 12.499) { timeStr = $"{Math.Pow(10, log10Seconds - 9.499):F1} тыс. лет"; forceColor = Color.FromArgb("#10b981"); width = 350; }
-        else if (log10Seconds < 15.499) { timeStr = $"{Math.Pow(10, log10Seconds - 12.499):F1} млн лет"; forceColor = Color.FromArgb("#8b5cf6"); width = 400; }
+        else if (log10Seconds < 7.499) { timeStr = $"{Math.Pow(10, log10Seconds - 4.939):F1} дн."; forceColor = Color.FromArgb("#3b82f6"); width = 250; }
+        else if (log10Seconds < 10.499) { timeStr = $"{Math.Pow(10, log10Seconds - 7.499):F1} лет"; forceColor = Color.FromArgb("#10b981"); width = 300; }
+        else if (log10Seconds < 13.499) { timeStr = $"{Math.Pow(10, log10Seconds - 10.499):F1} тыс. лет"; forceColor = Color.FromArgb("#10b981"); width = 350; }
+        else if (log10Seconds < 16.499) { timeStr = $"{Math.Pow(10, log10Seconds - 13.499):F1} млн лет"; forceColor = Color.FromArgb("#8b5cf6"); width = 400; }
         else { timeStr = "миллиарды лет (не взломать)"; forceColor = Color.FromArgb("#8b5cf6"); width = 450; }
 
         StrengthBar.WidthRequest = width;
@@ -263,7 +263,9 @@ public partial class TerminalPage : ContentPage
         var sb = new System.Text.StringBuilder();
         for (int i = 0; i < 20; i++) sb.Append(chars[RandomNumberGenerator.GetInt32(chars.Length)]);
         PassEntry.Text = sb.ToString();
+        _isPasswordVisible = true;
         PassEntry.IsPassword = false;
+        EyeOpenIcon.IsVisible = true; EyeClosedIcon.IsVisible = false;
         ShowToast("Пароль сгенерирован!", false);
     }
 

@@ -48,7 +48,7 @@ public class AccountTests
     [Fact]
     public void GoogleTwoFactorConfirmedInSettingsIsAskedAtLogIn()
     {
-        var (name, _) = Account(Password);
+        var (name, token) = Account(Password);
         Totp totp;
         using (var host = Start())
         {
@@ -72,6 +72,24 @@ public class AccountTests
             host.Run("type TwoFACodeEntry " + totp.ComputeTotp());
             host.Run("tap Verify2FABtn");
             Until(host, _printed, $"Label UsernameLabel \"{name}\"");
+
+            // With e-mail 2FA confirmed too, settings show both on and set neither up again;
+            // turning e-mail off turns it off on the server.
+            var email = name + "@mail.example";
+            Post("api_app_settings.php", new { token, action = "change_email", new_email = email });
+            Post("api_app_settings.php", new { token, action = "check_email" });
+            Post("api_app_settings.php", new { token, action = "confirm_email", code = Code("email", email) });
+            host.Run("tap ⚙️ Настройки профиля");
+            host.Run("tap TabSecurityBtn");
+            Until(host, _printed, "Switch EmailSwitch on");
+            var screen = host.Run("show");
+            Assert.Contains("Switch GoogleSwitch on", screen);
+            Assert.DoesNotContain("QrSection", screen);
+            Assert.DoesNotContain("EmailConfirmSection", screen);
+            host.Run("toggle EmailSwitch");
+            var status = Post("api_app_settings.php", new { token, action = "get_2fa_status" }).GetProperty("2fa");
+            Assert.False(status.GetProperty("email").GetBoolean());
+            Assert.True(status.GetProperty("google").GetBoolean());
         }
     }
 

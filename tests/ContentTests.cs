@@ -24,6 +24,10 @@ public class ContentTests
         host.Run("tap PickFileBtn");
         host.Run("tap CheckFileBtn");
         Assert.Contains("Пустой файл", Until(host, _printed, "БЕЗОПАСНО"));
+
+        // 10 characters of all four classes: about 10^8.73 s at 10^11 guesses a second, 17 years.
+        host.Run("tap TabPassBorder");
+        Assert.Contains("Взлом: 17.1 лет", host.Run("type PassEntry Abcdefgh1!"));
     }
 
     [Fact]
@@ -47,6 +51,15 @@ public class ContentTests
         host.Run("tap Btn1Day");
         host.Run("navigate MapWebView cybershield://country/DE");
         Until(host, _printed, "Новостей за этот период не найдено.");
+
+        // A second pick while the first still loads: only the latest country's news are listed.
+        host.Ui.Invoke(() =>
+        {
+            foreach (var country in new[] { "RU", "US" })
+                ((IWebViewController)map).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, map.Source, "cybershield://country/" + country));
+        });
+        Until(host, _printed, "DDoS атака на больниц сеть");
+        Assert.DoesNotContain("банк фишинг", host.Run("show"));
     }
 
     [Fact]
@@ -58,14 +71,30 @@ public class ContentTests
         host.Run("tap QuizCard");
         host.Run("pick TopicPicker 1");
         host.Run("tap Начать квиз");
+        // Back in the pause after an answer: the closed quiz loads no further question.
+        var left = Assert.IsType<QuizPage>(host.CurrentPage);
+        Assert.True(host.WaitFor(() => left.FindByName<Button>("Opt1Btn").IsEnabled));
+        host.Ui.Invoke(() => { left.FindByName<Button>("Opt1Btn").SendClicked(); host.Activity.OnBackPressed(); });
+        Thread.Sleep(3000);
+        Assert.IsType<GamesPage>(host.CurrentPage);
+        Assert.Equal("Вопрос 1/5", host.Ui.Invoke(() => left.FindByName<Label>("ProgressLabel").Text));
+
+        host.Run("tap Начать квиз");
+        var quiz = Assert.IsType<QuizPage>(host.CurrentPage);
         var correct = typeof(QuizPage).GetField("_correctIndex", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var topic = typeof(QuizPage).GetField("_topic", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var right = 0;
         for (var question = 1; question <= 5; question++)
         {
             Until(host, _printed, $"Вопрос {question}/5");
-            Assert.True(host.WaitFor(() => host.CurrentPage.FindByName<Button>("Opt1Btn").IsEnabled));
-            var right = (int)host.Ui.Invoke(() => correct.GetValue(host.CurrentPage))!;
+            Assert.True(host.WaitFor(() => quiz.FindByName<Button>("Opt1Btn").IsEnabled));
+            // The third question fails to load (no questions on its topic); its buttons score
+            // nothing, not even the one at the second question's right index.
+            if (question == 3) Until(host, _printed, "Нет вопросов по этой теме");
+            else right = (int)host.Ui.Invoke(() => correct.GetValue(quiz))!;
+            host.Ui.Invoke(() => topic.SetValue(quiz, question == 2 ? "Нет такой темы" : "Пароли"));
             // The first answer is right, the others wrong.
-            var tapped = question == 1 ? right : (right + 1) % 3;
+            var tapped = question is 1 or 3 ? right : (right + 1) % 3;
             Assert.Contains("Баллы: 10", host.Run($"tap Opt{tapped + 1}Btn"));
         }
         Until(host, _printed, "Ваш результат: 10 баллов");

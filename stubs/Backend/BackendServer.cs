@@ -205,6 +205,11 @@ public sealed partial class BackendServer : IAsyncDisposable
                 account.GoogleSecret = null;
                 account.Confirmed.Remove("google");
                 return Ok();
+            case "disable_telegram":
+            case "disable_email":
+            case "disable_max":
+                account.Confirmed.Remove(channel);
+                return Ok();
             case "check_telegram":
             case "check_max":
                 return account.Linked.Contains(channel) ? Ok() : Fail("Аккаунт не привязан");
