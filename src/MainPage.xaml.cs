@@ -239,7 +239,7 @@ namespace MauiApp2
                 using var client = new HttpClient();
                 var data = new { api_key = ApiKey, token = token };
                 string jsonString = JsonSerializer.Serialize(data);
-                var content = new StringContent(jsonString, System.Text.Encoding.UTF8, "application/json");
+                var content = new StringContent(jsonString, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(ApiUrl, content);
                 string jsonResponse = await response.Content.ReadAsStringAsync();
                 using JsonDocument doc = JsonDocument.Parse(jsonResponse);

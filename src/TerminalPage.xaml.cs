@@ -123,8 +123,8 @@ public partial class TerminalPage : ContentPage
     {
         try
         {
-            var options = new Microsoft.Maui.Storage.PickOptions { PickerTitle = "Выберите файл для проверки" };
-            var result = await Microsoft.Maui.Storage.FilePicker.Default.PickAsync(options);
+            var options = new PickOptions { PickerTitle = "Выберите файл для проверки" };
+            var result = await FilePicker.Default.PickAsync(options);
             // A null result means the user cancelled, so the earlier selection and button state
             // stay as they were.
             if (result != null)
@@ -152,7 +152,7 @@ public partial class TerminalPage : ContentPage
             // BitConverter gives "AB-CD-..."; removing the dashes and lowering the case leaves 64
             // lowercase hex characters. Because the value is only hex, it needs no escaping in the
             // query.
-            string hash = "";
+            string hash;
             using (var sha256 = SHA256.Create())
             using (var stream = await _selectedFile.OpenReadAsync())
                 hash = BitConverter.ToString(await sha256.ComputeHashAsync(stream)).Replace("-", "").ToLowerInvariant();
