@@ -56,8 +56,7 @@ public partial class MapPage : ContentPage
             using var reader = new StreamReader(stream);
             var htmlContent = await reader.ReadToEndAsync();
 
-            var htmlSource = new HtmlWebViewSource { Html = htmlContent };
-            MapWebView.Source = htmlSource;
+            MapWebView.Source = new HtmlWebViewSource { Html = htmlContent };
             
             // The native WebView2 and its CoreWebView2 are reached inside the Navigated handler
             // rather than right after Source is set.
@@ -210,8 +209,7 @@ public partial class MapPage : ContentPage
                         // 5 titles and 3 translations, cards 4 and 5 show the original text. Extra
                         // translations are ignored.
                         string title = (i < translated.Count) ? translated[i] : titles[i];
-                        var card = CreateNewsCard(title, urls[i]);
-                        NewsList.Children.Add(card);
+                        NewsList.Children.Add(CreateNewsCard(title, urls[i]));
                     }
                 }
                 else

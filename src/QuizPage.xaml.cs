@@ -126,12 +126,14 @@ namespace MauiApp2
 
                         QuestionLabel.Text = question;
 
-                        string o0 = optionsEl[0].GetString() ?? "Вариант 1";
-                        string o1 = optionsEl[1].GetString() ?? "Вариант 2";
-                        string o2 = optionsEl[2].GetString() ?? "Вариант 3";
+                        List<string> options = new List<string>
+                        {
+                            optionsEl[0].GetString() ?? "Вариант 1",
+                            optionsEl[1].GetString() ?? "Вариант 2",
+                            optionsEl[2].GetString() ?? "Вариант 3"
+                        };
                         int correctIdx = dataEl.TryGetProperty("correct_index", out var ciEl) ? ciEl.GetInt32() : 0;
 
-                        List<string> options = new List<string> { o0, o1, o2 };
                         string correctText = options[correctIdx];
 
                         // Перемешиваем
