@@ -15,7 +15,7 @@ public partial class GamesPage : ContentPage
     {
         InitializeComponent();
 
-        // 1. Заполняем список тем (Picker)
+        // Заполняем список тем (Picker)
         TopicPicker.ItemsSource = new List<string> { "Фишинг", "Пароли", "Сетевые атаки", "Вирусы", "Социальная инженерия" };
         // Set after ItemsSource so index 0 refers to the filled list, the first topic.
         TopicPicker.SelectedIndex = 0; // Выбираем первый пункт по умолчанию

@@ -61,7 +61,7 @@ namespace MauiApp2
             try
             {
                 using var client = new HttpClient();
-                // ДОБАВЛЯЕМ ТАЙМАУТ: Если нейросеть думает дольше 30 секунд, обрываем запрос
+                // Если нейросеть думает дольше 30 секунд, обрываем запрос
                 client.Timeout = TimeSpan.FromSeconds(30);
 
                 var response = await client.GetStringAsync($"{ApiUrl}?topic={Uri.EscapeDataString(_topic)}");
@@ -148,7 +148,6 @@ namespace MauiApp2
 
                         Opt1Btn.IsEnabled = Opt2Btn.IsEnabled = Opt3Btn.IsEnabled = true;
 
-                        // ЗАПУСКАЕМ ТАЙМЕР
                         StartTimer();
                     }
                     else
